@@ -1142,7 +1142,7 @@ namespace EasyCapture
             _panel.Percent.Text = muted ? L.T("volume.muted") : volume + " %";
             // A volume of 0 shows the mute icon even when not muted, but only Muted drives the
             // Active highlight.
-            IconKind k = (muted || volume == 0) ? IconKind.Mute : IconKind.Volume;
+            IconKind k = (muted || volume == 0) ? IconKind.SpeakerMute : IconKind.Speaker;
             _bar.Mute.Icon = k;
             _bar.Mute.Active = muted;
             _panel.Mute.Icon = k;
