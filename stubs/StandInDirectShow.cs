@@ -467,7 +467,7 @@ namespace EasyCapture.Native
         Color _border = Color.Black;
         StandInSource _source;
         long _frame = -1;
-        int _drawn, _dropped;
+        int _drawn;
         bool _repaintQueued;
         Bitmap _scaled;
 
@@ -573,7 +573,8 @@ namespace EasyCapture.Native
         }
 
         public int get_FramesDrawn(out int frames) { frames = _drawn; return StandInHr.S_OK; }
-        public int get_FramesDroppedInRenderer(out int frames) { frames = _dropped; return StandInHr.S_OK; }
+        // Every frame that reaches the stand-in renderer is drawn; it never drops one.
+        public int get_FramesDroppedInRenderer(out int frames) { frames = 0; return StandInHr.S_OK; }
         public int get_AvgFrameRate(out int rate)
         {
             lock (_lock)
