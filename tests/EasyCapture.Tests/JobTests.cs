@@ -113,12 +113,13 @@ namespace EasyCapture.Tests
             using (var app = new AppHarness(Devices).Open())
             {
                 app.WaitRunning();
+                Func<bool> noClock = () => AppHarness.Ui(() => (bool)AppHarness.Field(AppHarness.Field(app.Field("_capture"), "_graph"), "NoClock"));
                 Assert.Contains("low latency", app.Status);
+                Assert.True(noClock());
                 AppHarness.Ui(() => app.Panel.LowLatency.Checked = false);
                 app.WaitRunning();
                 Assert.DoesNotContain("low latency", app.Status);
-                object graph = AppHarness.Ui(() => AppHarness.Field(app.Field("_capture"), "_graph"));
-                Assert.False((bool)AppHarness.Field(graph, "NoClock"));
+                Assert.False(noClock());
                 Assert.False(((AudioPassthrough)app.Field("_audio")).LowLatency);
                 Assert.False(Settings.Load().LowLatency);
             }
@@ -169,6 +170,10 @@ namespace EasyCapture.Tests
                     Assert.Equal(new Size(1920, 1080), png.Size);
                     Assert.Equal(Color.White.ToArgb(), png.GetPixel(10, 10).ToArgb());   // the first colour bar
                     Assert.Equal(Color.Blue.ToArgb(), png.GetPixel(1600, 10).ToArgb());
+                    // The moving marker sits in the lower part of the picture, so the frame is upright.
+                    Func<int, bool> likeTop = y => Enumerable.Range(0, 1920).All(x => png.GetPixel(x, y) == png.GetPixel(x, 10));
+                    Assert.True(likeTop(200));
+                    Assert.False(likeTop(870));
                 }
                 AppHarness.Click(app.Panel.OpenFolder);
                 Assert.True(Directory.Exists(folder));
