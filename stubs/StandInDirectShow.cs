@@ -118,7 +118,6 @@ namespace EasyCapture.Native
     {
         const int VideoInfoSize = 88, CapsSize = 128;
         public readonly StandInVideo Device;
-        public StandInGraph Graph;
         public StandInRenderer Renderer;
         int _format;
         long _interval;
@@ -329,10 +328,6 @@ namespace EasyCapture.Native
         {
             if (filter == null) return StandInHr.E_FAIL;
             _filters.Add(filter);
-            var src = filter as StandInSource;
-            if (src != null) src.Graph = this;
-            var ren = filter as StandInRenderer;
-            if (ren != null) ren.Graph = this;
             return StandInHr.S_OK;
         }
 
@@ -459,7 +454,6 @@ namespace EasyCapture.Native
     [Guid("51b4abf3-748f-4e3b-a276-c828330e926a")]
     internal sealed class StandInRenderer : IBaseFilter, IVMRFilterConfig9, IVMRWindowlessControl9, IQualProp
     {
-        public StandInGraph Graph;
         readonly object _lock = new object();
         readonly Queue<long> _recent = new Queue<long>();
         IntPtr _window;
