@@ -53,7 +53,6 @@ namespace EasyCapture.Ui
         {
             base.OnResize(e);
             if (Source != null) Source.SetVideoSize(ClientSize);
-            Invalidate();
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)

@@ -136,9 +136,7 @@ namespace EasyCapture.Tests
         [Fact]
         public void CascadeEndsWithTheDevicesOwnFormatWhenEveryFormatIsRefused()
         {
-            string file = Path.Combine(Path.GetTempPath(), "ecfmt-" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllText(file, "video: Cam\n  path: cam1\n  format: 1280x720 60 YUY2 refused\n  format: 640x480 30 YUY2 refused\n");
-            Environment.SetEnvironmentVariable("STANDIN_DEVICES", file);
+            string file = AppHarness.UseDevicesFile("video: Cam\n  path: cam1\n  format: 1280x720 60 YUY2 refused\n  format: 640x480 30 YUY2 refused\n");
             List<VideoDevice> devs = Devices.GetVideoDevices();
             using (var cap = new VideoCapture())
             {
@@ -186,9 +184,7 @@ namespace EasyCapture.Tests
         [Fact]
         public void DuplicateVideoNamesAreNumbered()
         {
-            string file = Path.Combine(Path.GetTempPath(), "ecdev-" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllText(file, "video: Cam\n  path: p1\nvideo: Cam\n  path: p2\nvideo: Other\n");
-            Environment.SetEnvironmentVariable("STANDIN_DEVICES", file);
+            string file = AppHarness.UseDevicesFile("video: Cam\n  path: p1\nvideo: Cam\n  path: p2\nvideo: Other\n");
             List<VideoDevice> devs = Devices.GetVideoDevices();
             Assert.Equal(new[] { "Cam", "Cam #2", "Other" }, devs.Select(d => d.Name).ToArray());
             Assert.Equal("Other", devs[2].Key);
