@@ -195,7 +195,7 @@ namespace EasyCapture.Tests
                 Assert.Equal("1920 × 1080", l[0]);
                 Assert.InRange(double.Parse(l[1].Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture), 50, 65);
                 Assert.Equal("Format: MJPG", l[4]);
-                Assert.StartsWith("Audio: 48 kHz · 2 channels · -6 dB", l[5]);
+                Assert.StartsWith("Audio: 48 kHz · 2 ch · -6 dB", l[5]);
                 Assert.Equal("State: connected", l[6]);
             }
         }
