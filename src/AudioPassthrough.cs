@@ -96,8 +96,10 @@ namespace EasyCapture
                 session.Stop = true;
                 session.Wake.Set();
             }
-            if (thread != null)
-                thread.Join(1500);
+            // The session's event is released once its thread has ended; a thread that outlives
+            // the wait may still use it, so that one is left to finalization.
+            if (thread != null && thread.Join(1500))
+                session.Wake.Dispose();
             Active = false;
             Status = "";
             OutputName = "";

@@ -107,7 +107,9 @@ namespace EasyCapture
             try
             {
                 var asm = Assembly.GetExecutingAssembly();
-                string res = "EasyCapture.Lang." + lang + ".json";
+                // Resource names are case-sensitive while table keys are not, so the name uses the
+                // lower-case code that the resources carry.
+                string res = "EasyCapture.Lang." + lang.ToLowerInvariant() + ".json";
                 using (Stream st = asm.GetManifestResourceStream(res))
                     if (st != null) dict = Parse(st);
             }
