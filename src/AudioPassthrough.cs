@@ -348,9 +348,9 @@ namespace EasyCapture
                             break;
                         IntPtr data;
                         int frames, flags;
-                        long devPosLong;
+                        long devicePosition;
                         long qpc100;
-                        hr = capture.GetBuffer(out data, out frames, out flags, out devPosLong, out qpc100);
+                        hr = capture.GetBuffer(out data, out frames, out flags, out devicePosition, out qpc100);
                         if (hr == WasapiConst.AUDCLNT_S_BUFFER_EMPTY)
                             break;
                         WasapiNative.Check(hr);
@@ -362,13 +362,13 @@ namespace EasyCapture
                             if (sync && qpc100 > 0)
                             {
                                 // Compares the stopwatch clock with the packet's capture time,
-                                // both in 100 ns units, so the name is misleading: 10000 equals 1
-                                // ms. A gap under -1 s or over 5 s means the two clocks are not
-                                // comparable, and timing checks stop for this session.
-                                long skewMs = Now100ns() - qpc100;
-                                if (skewMs < -10000000L || skewMs > 50000000L)
+                                // both in 100 ns units, so 10000 equals 1 ms. A gap under -1 s or
+                                // over 5 s means the two clocks are not comparable, and timing
+                                // checks stop for this session.
+                                long skewHns = Now100ns() - qpc100;
+                                if (skewHns < -10000000L || skewHns > 50000000L)
                                     sync = false;
-                                else if (skewMs > staleHns)
+                                else if (skewHns > staleHns)
                                 {
                                     // Packets older than staleMs are discarded so the delay cannot
                                     // grow. After 25 stale packets in a row the source is treated
@@ -450,14 +450,14 @@ namespace EasyCapture
                         // speaker changes or when the chosen speaker comes back.
                         if (followDefault)
                         {
-                            IMMDevice nowDeviceDev = null, nowOut = null;
+                            IMMDevice nowDefault = null, nowOut = null;
                             try
                             {
                                 int st;
-                                if (enumerator.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia, out nowDeviceDev) >= 0 && nowDeviceDev != null)
+                                if (enumerator.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia, out nowDefault) >= 0 && nowDefault != null)
                                 {
                                     string nowId;
-                                    nowDeviceDev.GetId(out nowId);
+                                    nowDefault.GetId(out nowId);
                                     if (nowId != outputDeviceId)
                                         return true;
                                 }
@@ -468,7 +468,7 @@ namespace EasyCapture
                             }
                             finally
                             {
-                                DsUtil.Release(nowDeviceDev);
+                                DsUtil.Release(nowDefault);
                                 DsUtil.Release(nowOut);
                             }
                         }

@@ -198,8 +198,8 @@ namespace EasyCapture
             string hw = audioHardware.ToLowerInvariant();
             if (hw.IndexOf(pair.ToLowerInvariant(), StringComparison.Ordinal) < 0)
                 return 0;
-            var third = Regex.Match(videoPath, @"#([0-9a-f]+&[0-9a-f]+&[0-9a-f]+)&[0-9a-f]+#", RegexOptions.IgnoreCase);
-            if (third.Success && hw.IndexOf(third.Groups[1].Value.ToLowerInvariant() + "&", StringComparison.Ordinal) >= 0)
+            var instance = Regex.Match(videoPath, @"#([0-9a-f]+&[0-9a-f]+&[0-9a-f]+)&[0-9a-f]+#", RegexOptions.IgnoreCase);
+            if (instance.Success && hw.IndexOf(instance.Groups[1].Value.ToLowerInvariant() + "&", StringComparison.Ordinal) >= 0)
                 return 2;
             return 1;
         }
@@ -221,9 +221,9 @@ namespace EasyCapture
             {
                 string vname = video.Name;
                 // Strips the " #n" suffix added by GetVideoDevices before matching the name.
-                int dash = vname.IndexOf(" #", StringComparison.Ordinal);
-                if (dash > 0)
-                    vname = vname.Substring(0, dash);
+                int suffix = vname.IndexOf(" #", StringComparison.Ordinal);
+                if (suffix > 0)
+                    vname = vname.Substring(0, suffix);
                 foreach (var d in inputs)
                     if (d.Name.IndexOf(vname, StringComparison.OrdinalIgnoreCase) >= 0)
                         return d;

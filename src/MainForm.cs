@@ -1662,10 +1662,10 @@ namespace EasyCapture
                 int h = (int)Math.Round(w / VideoAspect());
                 r = new Rectangle(wa.Right - w - Theme.S(24), wa.Bottom - h - Theme.S(24), w, h);
             }
-            var starts = new List<Rectangle>();
-            foreach (Screen s in Screen.AllScreens) starts.Add(s.WorkingArea);
+            var screens = new List<Rectangle>();
+            foreach (Screen s in Screen.AllScreens) screens.Add(s.WorkingArea);
             // The result is moved onto a current screen if the saved screen no longer exists.
-            return WindowPlacement.EnsureVisible(r, starts.ToArray(), wa, 80);
+            return WindowPlacement.EnsureVisible(r, screens.ToArray(), wa, 80);
         }
 
         void SaveFloatingBounds()
@@ -1754,9 +1754,9 @@ namespace EasyCapture
             // int.MinValue marks no saved window. Sizes under 300×200 are treated as invalid.
             if (s.WinX == int.MinValue || s.WinW < 300 || s.WinH < 200) return;
             Rectangle r = new Rectangle(s.WinX, s.WinY, s.WinW, s.WinH);
-            var starts = new List<Rectangle>();
-            foreach (Screen scr in Screen.AllScreens) starts.Add(scr.WorkingArea);
-            Rectangle fixedR = WindowPlacement.EnsureVisible(r, starts.ToArray(), Screen.PrimaryScreen.WorkingArea, 120);
+            var screens = new List<Rectangle>();
+            foreach (Screen scr in Screen.AllScreens) screens.Add(scr.WorkingArea);
+            Rectangle fixedR = WindowPlacement.EnsureVisible(r, screens.ToArray(), Screen.PrimaryScreen.WorkingArea, 120);
             // Manual placement is required or CenterScreen would override the restored bounds.
             StartPosition = FormStartPosition.Manual;
             Bounds = fixedR;

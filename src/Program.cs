@@ -281,13 +281,13 @@ namespace EasyCapture
         {
             if (formats == null || formats.Count == 0) return null;
             // Formats taller than 1080 are excluded unless nothing else remains.
-            List<VideoFormat> list720 = formats.FindAll(delegate (VideoFormat f) { return f.Height <= 1080; });
-            if (list720.Count == 0) list720 = new List<VideoFormat>(formats);
+            List<VideoFormat> upTo1080 = formats.FindAll(delegate (VideoFormat f) { return f.Height <= 1080; });
+            if (upTo1080.Count == 0) upTo1080 = new List<VideoFormat>(formats);
             VideoFormat best = null;
-            foreach (VideoFormat f in list720)
+            foreach (VideoFormat f in upTo1080)
                 if (f.Height >= 720 && f.Fps >= 49.5 && (best == null || Better(f, best, false))) best = f;
             if (best == null)
-                foreach (VideoFormat f in list720)
+                foreach (VideoFormat f in upTo1080)
                     if (best == null || Better(f, best, false)) best = f;
             return best;
         }

@@ -422,16 +422,16 @@ namespace EasyCapture
                 int cbSize = Marshal.ReadInt32(dib, 0);
                 int width = Marshal.ReadInt32(dib, 4);
                 int height = Marshal.ReadInt32(dib, 8);
-                int bc = Marshal.ReadInt16(dib, 14);
+                int bitCount = Marshal.ReadInt16(dib, 14);
                 int compression = Marshal.ReadInt32(dib, 16);
-                if (width <= 0 || height == 0 || bc != 32 && bc != 24) return null;
+                if (width <= 0 || height == 0 || bitCount != 32 && bitCount != 24) return null;
                 // A positive height means the DIB is stored bottom-up, so source rows are read in
                 // reverse to produce a top-down bitmap.
                 bool bottomUp = height > 0;
                 height = Math.Abs(height);
                 // DIB rows are padded to a multiple of 4 bytes: 641 pixels at 24 bpp give
                 // (641*24+31)/32*4 = 1924 bytes, not 1923.
-                int srcStride = (width * bc + 31) / 32 * 4;
+                int srcStride = (width * bitCount + 31) / 32 * 4;
                 // With BI_BITFIELDS (3) three 4-byte colour masks follow the header before the
                 // pixels; other compressions start right after cbSize.
                 int offset = cbSize + (compression == 3 ? 12 : 0);   // skip colour masks
@@ -444,7 +444,7 @@ namespace EasyCapture
                     unsafe
                     {
                         byte* src = (byte*)dib.ToPointer() + offset;
-                        int bpp8 = bc / 8;
+                        int bytesPerPixel = bitCount / 8;
                         for (int y = 0; y < height; y++)
                         {
                             // The row offset is computed in long so that a large stride times
@@ -456,7 +456,7 @@ namespace EasyCapture
                                 // Only the first three bytes of each pixel are copied; for 32 bpp
                                 // the fourth byte is skipped, which yields the 24 bpp result.
                                 d[0] = row[0]; d[1] = row[1]; d[2] = row[2];
-                                row += bpp8; d += 3;
+                                row += bytesPerPixel; d += 3;
                             }
                         }
                     }
@@ -663,15 +663,15 @@ namespace EasyCapture
             // For FOURCC subtypes the first four bytes of the GUID hold the code; bytes outside
             // printable ASCII are shown as '?'.
             byte[] g = sub.ToByteArray();
-            string f = "";
-            for (int i = 0; i < 4; i++) f += g[i] >= 32 && g[i] < 127 ? ((char)g[i]).ToString() : "?";
-            string code = f.ToUpperInvariant();
+            string fourcc = "";
+            for (int i = 0; i < 4; i++) fourcc += g[i] >= 32 && g[i] < 127 ? ((char)g[i]).ToString() : "?";
+            string code = fourcc.ToUpperInvariant();
             if (code == "YUY2" || code == "NV12" || code == "YV12" || code == "UYVY"
                 || code == "YUYV" || code == "IYUV" || code == "I420") score = 0;
             else if (code == "MJPG") score = 2;
             else if (code == "H264" || code == "HEVC" || code == "H265") score = 5;
             else score = 3;
-            return f;
+            return fourcc;
         }
 
         static void ApplyFormat(IAMStreamConfig config, int capsIndex, VideoFormat f)

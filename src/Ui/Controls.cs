@@ -81,11 +81,11 @@ namespace EasyCapture.Ui
             {
                 // The title gets a 20-pixel band starting just above the track. The description
                 // starts 2 pixels before that band ends and wraps in whatever height is left.
-                int half = Theme.S(20);
-                TextRenderer.DrawText(g, Text, Font, new Rectangle(0, (int)trackY - Theme.S(1), tx, half),
+                int titleBand = Theme.S(20);
+                TextRenderer.DrawText(g, Text, Font, new Rectangle(0, (int)trackY - Theme.S(1), tx, titleBand),
                     textColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(g, Description, Theme.SmallFont, new Rectangle(0, (int)trackY + half - Theme.S(2), tx,
-                    Height - half),
+                TextRenderer.DrawText(g, Description, Theme.SmallFont, new Rectangle(0, (int)trackY + titleBand - Theme.S(2), tx,
+                    Height - titleBand),
                     Theme.TextSecondary, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
             }
         }
