@@ -299,7 +299,7 @@ namespace EasyCapture
                 int maxLeadFrames = rate * maxLeadMs / 1000;
                 int dropLeadFrames = Math.Min(rate * dropLeadMs / 1000, bufferFrames);
                 int minGrabFrames = rate * 2 / 1000;
-                long staleHns = (long)staleMs * 10000L;
+                long staleHns = staleMs * 10000L;
                 // Silence is queued before Start so the renderer does not underrun before the
                 // first capture packet arrives.
                 WriteSilence(render, seedFrames);
@@ -426,7 +426,7 @@ namespace EasyCapture
                                 // exactly c frames.
                                 if ((flags & WasapiConst.AUDCLNT_BUFFERFLAGS_SILENT) != 0 || data == IntPtr.Zero)
                                 {
-                                    WasapiNative.Check(render.ReleaseBuffer(c, (int)WasapiConst.AUDCLNT_BUFFERFLAGS_SILENT));
+                                    WasapiNative.Check(render.ReleaseBuffer(c, WasapiConst.AUDCLNT_BUFFERFLAGS_SILENT));
                                     continue;
                                 }
                                 long bytes = (long)c * blockAlign;
@@ -568,7 +568,7 @@ namespace EasyCapture
                 return;
             IntPtr dst;
             if (render.GetBuffer(frames, out dst) >= 0)
-                render.ReleaseBuffer(frames, (int)WasapiConst.AUDCLNT_BUFFERFLAGS_SILENT);
+                render.ReleaseBuffer(frames, WasapiConst.AUDCLNT_BUFFERFLAGS_SILENT);
         }
 
         private enum SampleKind

@@ -428,10 +428,10 @@ namespace EasyCapture
             // keep negative coordinates on monitors left of or above the primary one. For example,
             // a low word of 0xFFF6 becomes X = -10 rather than 65526.
             Point p = PointToClient(new Point((short)(v & 0xFFFF), (short)((v >> 16) & 0xFFFF)));
-            // The hit band is 8 scaled pixels wide, the same as _video.ResizeBorder.
-            int g = Theme.S(8);
-            bool left = p.X < g, right = p.X >= ClientSize.Width - g;
-            bool top = p.Y < g, bottom = p.Y >= ClientSize.Height - g;
+            // The hit band is as wide as the video's resize border.
+            int band = _video.ResizeBorder;
+            bool left = p.X < band, right = p.X >= ClientSize.Width - band;
+            bool top = p.Y < band, bottom = p.Y >= ClientSize.Height - band;
             // Corners are tested before single edges so a point near both edges gets a diagonal
             // resize.
             if (top && left) return 13;      // HTTOPLEFT
@@ -610,12 +610,11 @@ namespace EasyCapture
                 return;
             }
 
-            bool wantedCapture = _wantCapture;
             // A capture already running is left alone. A refresh only restarts when nothing is
             // playing.
             if (!_capture.Running)
             {
-                if (wantedCapture)
+                if (_wantCapture)
                     StartVideo();
                 else if (_state != VState.Disconnected)
                     SetState(VState.Idle);

@@ -24,7 +24,7 @@ namespace EasyCapture
             // Raising priority may be refused; the viewer runs at normal priority then.
             try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal; } catch { }
             // Dpi is never below 1, so scaling never shrinks below 96 DPI sizes.
-            try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) EasyCapture.Ui.Theme.Dpi = Math.Max(1f, g.DpiX / 96f); } catch { }
+            try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) Theme.Dpi = Math.Max(1f, g.DpiX / 96f); } catch { }
             Application.Run(new MainForm());
         }
 

@@ -121,7 +121,7 @@ namespace EasyCapture.Ui
         public string Placeholder = "";
         public readonly ItemCollection Items;
         public event EventHandler SelectedIndexChanged;
-        private System.Windows.Forms.ContextMenuStrip _drop;
+        private ContextMenuStrip _drop;
 
         public DarkCombo()
         {
