@@ -322,8 +322,6 @@ namespace EasyCapture
                 try
                 {
                     int v;
-                    // The renderer reports the rate in hundredths of a frame per second, so 2997
-                    // means 29.97 fps.
                     return _qual.get_FramesDrawn(out v) >= 0 ? v : -1;
                 }
                 catch { return -1; }

@@ -140,7 +140,7 @@ namespace EasyCapture.Ui
             {
                 t.Key.Text = L.T(t.Value);
                 ToggleSwitch ts = t.Key as ToggleSwitch;
-                // Toggles built with a description take theirs from the ".desc" key.
+                // Toggles built with a description take theirs from the key with "Desc" added.
                 if (ts != null && ts.Description.Length > 0) { ts.Description = L.T(t.Value + "Desc"); ts.Invalidate(); }
             }
             Video.Placeholder = L.T("options.noVideo");
